@@ -4,9 +4,13 @@ using OMTPlayer.Models;
 using OMTPlayer.Services;
 using Serilog;
 using System.Diagnostics;
+#if WINDOWS
 using System.Drawing;
+#endif
 using System.Net.WebSockets;
+#if WINDOWS
 using System.Windows.Forms;
+#endif
 
 internal class Program
 {
@@ -122,6 +126,7 @@ internal class Program
         logger.LogInformation("  Audio:        WASAPI playback via NAudio");
         logger.LogInformation("");
 
+#if WINDOWS
         // ── System tray icon (WinForms STA thread) ────────────────────────────
         var trayThread = new Thread(() =>
         {
@@ -163,6 +168,7 @@ internal class Program
         };
         trayThread.SetApartmentState(ApartmentState.STA);
         trayThread.Start();
+#endif
 
         // Open browser on launch
         _ = Task.Run(async () =>

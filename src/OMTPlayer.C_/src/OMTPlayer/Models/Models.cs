@@ -48,3 +48,52 @@ public enum ColorSpace
     BT709 = 1,
     BT2020 = 2,
 }
+
+public class SourceInfo
+{
+    public string Id { get; set; } = "";
+    public string FullName { get; set; } = "";
+    public string DeviceName { get; set; } = "";
+    public string SourceName { get; set; } = "";
+    public bool IsAvailable { get; set; }
+    public DateTime DiscoveredAt { get; set; }
+}
+
+public class ConnectionStats
+{
+    public string SourceId { get; set; } = "";
+    public bool Connected { get; set; }
+    public int Width { get; set; }
+    public int Height { get; set; }
+    public double FrameRate { get; set; }
+    public long VideoFrames { get; set; }
+    public long AudioFrames { get; set; }
+    public int SampleRate { get; set; }
+    public int Channels { get; set; }
+}
+
+public class ConnectRequest
+{
+    public string SourceId { get; set; } = "";
+}
+
+public class WsMessage
+{
+    public string Type { get; set; } = "";
+    public object? Data { get; set; }
+}
+
+public class VolumeRequest
+{
+    public int Volume { get; set; }
+}
+
+public class ChannelRequest
+{
+    public string? Channels { get; set; }
+}
+
+public class SourceRequest
+{
+    public string SourceId { get; set; } = "";
+}
