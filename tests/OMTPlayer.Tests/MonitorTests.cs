@@ -151,6 +151,12 @@ public class MonitorTests(MonitorFixture factory) : IClassFixture<MonitorFixture
     }
 
     [Fact]
+    public async Task Page_IsServedAtRoot()
+    {
+        Assert.Contains("<title>OMT Monitor</title>", await _client.GetStringAsync("/"));
+    }
+
+    [Fact]
     public async Task HealthAndConfig_Answer()
     {
         var health = await _client.GetFromJsonAsync<JsonElement>("/api/health");
