@@ -59,8 +59,8 @@ public class MonitorTests(MonitorFixture factory) : IClassFixture<MonitorFixture
             Assert.StartsWith("multipart/x-mixed-replace", stream.Content.Headers.ContentType!.ToString());
             var body = await stream.Content.ReadAsStreamAsync();
             var head = new byte[200];
-            int read = 0;
-            while (read < head.Length) read += await body.ReadAsync(head.AsMemory(read));
+            int read = 0, n;
+            while (read < head.Length && (n = await body.ReadAsync(head.AsMemory(read))) > 0) read += n;
             var text = Encoding.Latin1.GetString(head);
             Assert.Contains("--omtframe\r\nContent-Type: image/jpeg", text);
             Assert.Contains("\r\n\r\n\xFF\xD8", text);
