@@ -63,7 +63,7 @@ internal class Program
         builder.Services.AddSingleton<ReceiverService>();
         builder.Services.AddSingleton<WebSocketHub>();
         builder.Services.AddCors(o => o.AddDefaultPolicy(p =>
-            p.SetIsOriginAllowed(_ => true).AllowAnyMethod().AllowAnyHeader()));
+            p.SetIsOriginAllowed(origin => IsLocalOrigin(origin)).AllowAnyMethod().AllowAnyHeader()));
 
         var app = builder.Build();
 
@@ -79,6 +79,18 @@ internal class Program
                 ctx.Response.StatusCode = 500;
                 await ctx.Response.WriteAsync("Internal server error");
             }
+        });
+
+        // The control API and /ws have no sign-in: refuse calls that other sites' pages make
+        app.Use(async (ctx, next) =>
+        {
+            var origin = ctx.Request.Headers.Origin.ToString();
+            if (origin != "" && !IsLocalOrigin(origin, ctx.Request.Host.Value))
+            {
+                ctx.Response.StatusCode = 403;
+                return;
+            }
+            await next();
         });
 
         // Serve static web files
@@ -185,5 +197,9 @@ internal class Program
         try { Process.Start(new ProcessStartInfo("http://localhost:5280") { UseShellExecute = true }); }
         catch (Exception ex) { Log.Debug(ex, "Failed to open browser"); }
     }
+
+    // A page on this machine, or the monitor's own page under whatever address it was opened
+    private static bool IsLocalOrigin(string origin, string? host = null) =>
+        Uri.TryCreate(origin, UriKind.Absolute, out var uri) && (uri.IsLoopback || uri.Authority == host);
 
 }
