@@ -102,6 +102,15 @@ public class ReceiverService : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Receive loop for {Id} stopped", sourceId);
+            // Unregister the dead connection, so that the next Connect opens the source again
+            lock (_connections)
+            {
+                if (!_connections.TryGetValue(sourceId, out var current) || current != conn) return;
+                _connections.Remove(sourceId);
+            }
+            conn.Receiver.Dispose();
+            conn.Stats.Connected = false;
+            ConnectionChanged?.Invoke(sourceId, false);
         }
     }
 
