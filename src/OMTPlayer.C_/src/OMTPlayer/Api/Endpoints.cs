@@ -91,7 +91,8 @@ public static class Endpoints
             {
                 if (sid != id || queue.IsAddingCompleted) return;
                 while (queue.Count >= 3) queue.TryTake(out _);
-                queue.TryAdd(jpeg);
+                try { queue.TryAdd(jpeg); }
+                catch (InvalidOperationException) { } // the stream ended since the check above
             }
 
             recv.VideoFrame += OnFrame;
