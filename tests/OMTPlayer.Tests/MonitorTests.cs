@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using OMTPlayer.Services;
 using SkiaSharp;
 using static OMTPlayer.Tests.MonitorFixture;
 
@@ -68,6 +70,24 @@ public class MonitorTests(MonitorFixture factory) : IClassFixture<MonitorFixture
 
         (await _client.PostAsync($"/api/disconnect/{id}", null)).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/api/snapshot/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Connect_AfterTheReceiveLoopFailed_OpensTheSourceAgain()
+    {
+        await factory.WaitForSources(_client, n => n.Contains(A));
+        var id = Id(A);
+        var recv = factory.App.Services.GetRequiredService<ReceiverService>();
+        void Fail(string sid, byte[] jpeg, long ts) { if (sid == id) throw new IOException("handler failed"); }
+        recv.VideoFrame += Fail;
+        (await _client.PostAsJsonAsync("/api/connect", new { sourceId = id })).EnsureSuccessStatusCode();
+        for (var stop = DateTime.UtcNow.AddSeconds(5); recv.IsConnected(id) && DateTime.UtcNow < stop;) await Task.Delay(50);
+        recv.VideoFrame -= Fail;
+        Assert.False(recv.IsConnected(id));
+
+        (await _client.PostAsJsonAsync("/api/connect", new { sourceId = id })).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync($"/api/snapshot/{id}")).StatusCode);
+        (await _client.PostAsync($"/api/disconnect/{id}", null)).EnsureSuccessStatusCode();
     }
 
     [Fact]
@@ -144,6 +164,8 @@ public class MonitorTests(MonitorFixture factory) : IClassFixture<MonitorFixture
         Assert.Equal(100, command.GetProperty("data").GetProperty("volume").GetInt32());
 
         Assert.Equal(HttpStatusCode.BadRequest, (await _client.PostAsJsonAsync("/api/remote/channels", new { channels = "9-1" })).StatusCode);
+        var crossSite = new HttpRequestMessage(HttpMethod.Post, "/api/remote/mute") { Headers = { { "Origin", "http://example.com" } } };
+        Assert.Equal(HttpStatusCode.Forbidden, (await _client.SendAsync(crossSite)).StatusCode);
 
         await factory.WaitForSources(_client, n => n.Contains(A) && n.Contains(B));
         (await _client.PostAsJsonAsync("/api/remote/source", new { sourceId = "1" })).EnsureSuccessStatusCode();
