@@ -23,8 +23,7 @@ public sealed class WebSocketHub : IDisposable
         public async Task SendAsync(byte[] data, WebSocketMessageType type)
         {
             if (Socket.State != WebSocketState.Open) return;
-            bool gotLock = await _sendLock.WaitAsync(500);
-            if (!gotLock) return;
+            if (!await _sendLock.WaitAsync(500)) return;
             try
             {
                 if (Socket.State == WebSocketState.Open)
@@ -134,14 +133,14 @@ public sealed class WebSocketHub : IDisposable
         try
         {
             using var doc = JsonDocument.Parse(raw);
-            var root2 = doc.RootElement;
-            if (!root2.TryGetProperty("type", out var typeEl))
+            var root = doc.RootElement;
+            if (!root.TryGetProperty("type", out var typeEl))
             { await SendJson(client, "error", new { message = "Missing 'type' field" }); return; }
             var msgType = typeEl.GetString() ?? "";
             switch (msgType)
             {
                 case "connect":
-                    if (!root2.TryGetProperty("data", out var d1))
+                    if (!root.TryGetProperty("data", out var d1))
                     { await SendJson(client, "error", new { message = "Missing 'data' field" }); break; }
                     var req = JsonSerializer.Deserialize<ConnectRequest>(d1.GetRawText(), JsonOpts) ?? new();
                     if (string.IsNullOrEmpty(req.SourceId) || req.SourceId.Length > 512)
@@ -150,7 +149,7 @@ public sealed class WebSocketHub : IDisposable
                         await SendJson(client, "error", new { message = "Failed to connect to source" });
                     break;
                 case "disconnect":
-                    if (!root2.TryGetProperty("data", out var d2) || !d2.TryGetProperty("sourceId", out var sid2))
+                    if (!root.TryGetProperty("data", out var d2) || !d2.TryGetProperty("sourceId", out var sid2))
                     { await SendJson(client, "error", new { message = "Missing sourceId" }); break; }
                     var sid2Str = sid2.GetString() ?? "";
                     if (sid2Str.Length > 512) break;
@@ -160,7 +159,7 @@ public sealed class WebSocketHub : IDisposable
                     await SendJson(client, "sources_updated", _discovery.GetSources());
                     break;
                 case "get_stats":
-                    if (!root2.TryGetProperty("data", out var d3) || !d3.TryGetProperty("sourceId", out var sid3))
+                    if (!root.TryGetProperty("data", out var d3) || !d3.TryGetProperty("sourceId", out var sid3))
                     { await SendJson(client, "error", new { message = "Missing sourceId" }); break; }
                     var sid3Str = sid3.GetString() ?? "";
                     if (sid3Str.Length > 512) break;
