@@ -7,7 +7,7 @@ namespace OMTPlayer.Api;
 
 public static class Endpoints
 {
-    private const int MaxSourceIdLength = 512;
+    internal const int MaxSourceIdLength = 512;
 
     internal static bool ValidateSourceId(string? id)
         => !string.IsNullOrEmpty(id) && id.Length <= MaxSourceIdLength;
@@ -90,7 +90,7 @@ public static class Endpoints
             void OnFrame(string sid, byte[] jpeg, long _ts)
             {
                 if (sid != id || queue.IsAddingCompleted) return;
-                while (queue.Count >= 3) queue.TryTake(out _);
+                while (queue.Count >= queue.BoundedCapacity) queue.TryTake(out _);
                 try { queue.TryAdd(jpeg); }
                 catch (InvalidOperationException) { } // the stream ended since the check above
             }

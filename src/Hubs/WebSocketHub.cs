@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using OMTPlayer.Api;
 using OMTPlayer.Models;
 using OMTPlayer.Services;
 
@@ -143,7 +144,7 @@ public sealed class WebSocketHub : IDisposable
                     if (!root.TryGetProperty("data", out var d1))
                     { await SendJson(client, "error", new { message = "Missing 'data' field" }); break; }
                     var req = JsonSerializer.Deserialize<ConnectRequest>(d1.GetRawText(), JsonOpts) ?? new();
-                    if (string.IsNullOrEmpty(req.SourceId) || req.SourceId.Length > 512)
+                    if (string.IsNullOrEmpty(req.SourceId) || req.SourceId.Length > Endpoints.MaxSourceIdLength)
                     { await SendJson(client, "error", new { message = "Invalid sourceId" }); break; }
                     if (!_receiver.Connect(req.SourceId, req))
                         await SendJson(client, "error", new { message = "Failed to connect to source" });
@@ -152,7 +153,7 @@ public sealed class WebSocketHub : IDisposable
                     if (!root.TryGetProperty("data", out var d2) || !d2.TryGetProperty("sourceId", out var sid2))
                     { await SendJson(client, "error", new { message = "Missing sourceId" }); break; }
                     var sid2Str = sid2.GetString() ?? "";
-                    if (sid2Str.Length > 512) break;
+                    if (sid2Str.Length > Endpoints.MaxSourceIdLength) break;
                     _receiver.Disconnect(sid2Str);
                     break;
                 case "get_sources":
@@ -162,7 +163,7 @@ public sealed class WebSocketHub : IDisposable
                     if (!root.TryGetProperty("data", out var d3) || !d3.TryGetProperty("sourceId", out var sid3))
                     { await SendJson(client, "error", new { message = "Missing sourceId" }); break; }
                     var sid3Str = sid3.GetString() ?? "";
-                    if (sid3Str.Length > 512) break;
+                    if (sid3Str.Length > Endpoints.MaxSourceIdLength) break;
                     var st = _receiver.GetStats(sid3Str);
                     if (st != null) await SendJson(client, "stats", st);
                     break;
