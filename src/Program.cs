@@ -63,7 +63,7 @@ internal class Program
         builder.Services.AddSingleton<ReceiverService>();
         builder.Services.AddSingleton<WebSocketHub>();
         builder.Services.AddCors(o => o.AddDefaultPolicy(p =>
-            p.SetIsOriginAllowed(origin => IsLocalOrigin(origin)).AllowAnyMethod().AllowAnyHeader()));
+            p.SetIsOriginAllowed(_ => true).AllowAnyMethod().AllowAnyHeader()));
 
         var app = builder.Build();
 
@@ -199,7 +199,7 @@ internal class Program
     }
 
     // A page on this machine, or the monitor's own page under whatever address it was opened
-    private static bool IsLocalOrigin(string origin, string? host = null) =>
+    private static bool IsLocalOrigin(string origin, string? host) =>
         Uri.TryCreate(origin, UriKind.Absolute, out var uri) && (uri.IsLoopback || uri.Authority == host);
 
 }
